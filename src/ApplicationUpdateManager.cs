@@ -74,7 +74,6 @@ namespace Raltetec.Tools.AutoUpdate
 			// 
 			// btnClose
 			// 
-			this.btnClose.DialogResult = System.Windows.Forms.DialogResult.Cancel;
 			this.btnClose.Location = new System.Drawing.Point(389, 110);
 			this.btnClose.Name = "btnClose";
 			this.btnClose.Size = new System.Drawing.Size(70, 22);
@@ -141,6 +140,8 @@ namespace Raltetec.Tools.AutoUpdate
 			this.AutoScaleBaseSize = new System.Drawing.Size(6, 14);
 			this.BackColor = System.Drawing.Color.FromArgb(((System.Byte)(236)), ((System.Byte)(233)), ((System.Byte)(216)));
 			this.CancelButton = this.btnClose;
+			//CancelButton 会把按钮的 DialogResult 设为 Cancel；此按钮在下载过程中不能关闭对话框，由它的 Click 事件决定是否关闭
+			this.btnClose.DialogResult = System.Windows.Forms.DialogResult.None;
 			this.ClientSize = new System.Drawing.Size(476, 139);
 			this.Controls.AddRange(new System.Windows.Forms.Control[] {
 																		  this.grpUpdate,
@@ -196,6 +197,16 @@ namespace Raltetec.Tools.AutoUpdate
 		{
 			if( disposing )
 			{
+				//注销在进程唯一的更新程序上登记的事件，使关闭后的对话框不再响应
+				mUpdater.DownloadStarted -= new DownloadStartedEventHandler(this.updater_DownloadStarted);
+				mUpdater.DownloadProgress -= new DownloadProgressEventHandler(this.updater_DownloadProgress);
+				mUpdater.DownloadCompleted -= new DownloadCompletedEventHandler(this.updater_DownloadCompleted);
+				mUpdater.DownloadError -= new DownloadErrorEventHandler(this.updater_DownloadError);
+				mUpdater.ActivationInitializing -= new ActivationInitializingEventHandler(this.updater_ActivationInitializing);
+				mUpdater.ActivationStarted -= new ActivationStartedEventHandler(this.updater_ActivationStarted);
+				mUpdater.ActivationInitializationAborted -= new ActivationInitializationAbortedEventHandler(this.updater_ActivationInitializationAborted);
+				mUpdater.ActivationError -= new ActivationErrorEventHandler(this.updater_ActivationError);
+				mUpdater.ActivationCompleted -= new ActivationCompletedEventHandler(this.updater_ActivationCompleted);
 				if(components != null)
 				{
 					components.Dispose();
@@ -357,8 +368,9 @@ namespace Raltetec.Tools.AutoUpdate
 				//设置所有文件为挂起状态
 				foreach (Manifest m in mManifests)
 					m.Apply = true;
-				//清空所有已下载了的文件数
+				//清空所有已下载了的文件数和上次未应用的清单
 				mDownloadedFileCount = 0;
+				mManifestsToBeActivated.Clear();
 				//开始通知下载文件
 				mUpdater.BeginDownload(mManifests);
 			}
@@ -612,10 +624,15 @@ namespace Raltetec.Tools.AutoUpdate
 			if (MessageBox.Show(this,"自动更新被挂起，程序需要重新启动以应用更新。\r\n单击 确定 按钮自动关闭程序，单击 取消 按钮手动关闭程序。",this.mMsgTitle,MessageBoxButtons.OKCancel,MessageBoxIcon.Question)==DialogResult.OK)
 			{
 				// The dialog closes first, then the main form, then the whole message loop exits.
-				this.Close();
+				//本方法在自己的线程上运行，每个窗体要在它自己的界面线程上关闭，主窗体要等对话框的模式循环结束后再关闭
+				this.Invoke(new MethodInvoker(this.Close));
+				while (this.IsHandleCreated)
+				{
+					Thread.Sleep(10);
+				}
 				if (mMainForm != null)
 				{
-					mMainForm.Close();
+					mMainForm.Invoke(new MethodInvoker(mMainForm.Close));
 				}
 				Application.Exit();
 			}
