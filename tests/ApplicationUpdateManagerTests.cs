@@ -117,6 +117,15 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 			Assert.StartsWith("检测完成", Find("txtUpdateInfo").Text);
 		}
 
+		//检测出更新，单击“更新”并确认
+		private void StartUpdate()
+		{
+			OpenDialog();
+			Scan();
+			Click("btnUpdate");
+			Answer("OK");
+		}
+
 		//像宿主程序那样：主窗体显示后在它上面打开对话框
 		private void OpenDialog()
 		{
@@ -274,10 +283,7 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 		{
 			PublishTwoUpdates();
 			mServerDelay = 2000;
-			OpenDialog();
-			Scan();
-			Click("btnUpdate");
-			Answer("OK");
+			StartUpdate();
 			//进度条按文件移动：三个文件下载了一个
 			WaitFor("第一个文件下载完", delegate { return ((ProgressBar) Find("prg")).Value == 33; });
 			Assert.Equal("取 消(&C)", Find("btnClose").Text);
@@ -299,10 +305,7 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 		{
 			PublishTwoUpdates();
 			mServerFiles.Remove("/1.2/changes.txt");
-			OpenDialog();
-			Scan();
-			Click("btnUpdate");
-			Answer("OK");
+			StartUpdate();
 			string message = Answer("OK");
 			Assert.StartsWith("测试|文件下载过程中出现错误！", message);
 			Assert.Contains("404", message);
@@ -323,10 +326,7 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 		{
 			PublishOneUpdate();
 			mDownloadToRemove = "1.1/readme.txt";
-			OpenDialog();
-			Scan();
-			Click("btnUpdate");
-			Answer("OK");
+			StartUpdate();
 			Assert.StartsWith("测试|应用更新出现错误！", Answer("OK"));
 			WaitFor("更新按钮可用", delegate { return Find("btnUpdate").Enabled && Find("btnClose").Text == "关 闭(&C)"; });
 			using (ApplicationUpdateManager dialog = new ApplicationUpdateManager())
@@ -340,10 +340,7 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 		{
 			PublishOneUpdate();
 			mDownloadToRemove = "1.1";
-			OpenDialog();
-			Scan();
-			Click("btnUpdate");
-			Answer("OK");
+			StartUpdate();
 			//单击取消：程序不关闭，等待手动重启
 			Assert.StartsWith("测试|自动更新被挂起", Answer("Cancel"));
 			WaitFor("等待手动重启", delegate { return Find("lblProcessInfo").Text == "重新启动程序..." && Find("btnClose").Text == "关 闭(&C)"; });
