@@ -30,6 +30,8 @@ namespace Raltetec.Tools.AutoUpdate
 		private bool mHavePromptRestart = false;
 		//保存是否已经提示了文件下载错误
 		private bool mHavePromptDownloadError = false;
+		//保存用户是否已经在更新完成的提示框上确认了重启
+		private bool mRestartConfirmed = false;
 		//用来保存关闭应用程序的线程
 		private Thread mCloseAppThread = null;
 		//自动更新程序主类对象
@@ -278,8 +280,9 @@ namespace Raltetec.Tools.AutoUpdate
 					this.btnUpdate.Enabled = true;
 				}
 			}
-			catch
-			{ 
+			catch (System.Exception erro)
+			{
+				MessageBox.Show(this,"取消更新出现错误！\r\n错误描述：" + erro.Message,this.mMsgTitle,MessageBoxButtons.OK,MessageBoxIcon.Error);
 			}
 		}
 
@@ -552,6 +555,7 @@ namespace Raltetec.Tools.AutoUpdate
 				this.Activate();
 				if (MessageBox.Show(this,"更新完成，程序需要重新启动以应用更新。\r\n单击 确定 按钮自动关闭程序，单击 取消 按钮手动关闭程序。","自动更新",MessageBoxButtons.OKCancel,MessageBoxIcon.Question)==DialogResult.OK)
 				{
+					mRestartConfirmed = true;
 					System.Threading.Thread t = new Thread(new ThreadStart(this.CloseApplication));
 					t.Start();
 				}
@@ -569,6 +573,8 @@ namespace Raltetec.Tools.AutoUpdate
 
 		//使用回调函数的方式启动应用更新过程
 		public delegate void ActivateCallHandler();
+		//在界面线程上显示提示框
+		private delegate DialogResult ShowMessageHandler(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon);
 		private void ActivateCall()
 		{
 			try
@@ -579,9 +585,11 @@ namespace Raltetec.Tools.AutoUpdate
 				//清除挂起数
 				mManifestsToBeActivated.Clear();
 			}
-			catch (System.Exception)
+			catch (System.Exception erro)
 			{
-				
+				MessageBox.Show(this,"应用更新出现错误！\r\n错误信息：" + erro.Message,this.mMsgTitle,MessageBoxButtons.OK,MessageBoxIcon.Error);
+				this.btnClose.Text = "关 闭(&C)";
+				this.btnUpdate.Enabled = true;
 			}
 		}
 
@@ -621,7 +629,8 @@ namespace Raltetec.Tools.AutoUpdate
 					Application.DoEvents();
 				}
 			Thread.Sleep( 1000 );
-			if (MessageBox.Show(this,"自动更新被挂起，程序需要重新启动以应用更新。\r\n单击 确定 按钮自动关闭程序，单击 取消 按钮手动关闭程序。",this.mMsgTitle,MessageBoxButtons.OKCancel,MessageBoxIcon.Question)==DialogResult.OK)
+			//已经确认过重启时不再询问；提示框和界面的操作都在对话框的界面线程上进行
+			if (mRestartConfirmed || (DialogResult)this.Invoke(new ShowMessageHandler(MessageBox.Show),new object[] {this,"自动更新被挂起，程序需要重新启动以应用更新。\r\n单击 确定 按钮自动关闭程序，单击 取消 按钮手动关闭程序。",this.mMsgTitle,MessageBoxButtons.OKCancel,MessageBoxIcon.Question})==DialogResult.OK)
 			{
 				// The dialog closes first, then the main form, then the whole message loop exits.
 				//本方法在自己的线程上运行，每个窗体要在它自己的界面线程上关闭，主窗体要等对话框的模式循环结束后再关闭
@@ -638,11 +647,14 @@ namespace Raltetec.Tools.AutoUpdate
 			}
 			else
 			{
-				DisplayProcessInfo("重新启动程序...");
-				this.btnScan.Enabled = false;
-				this.btnUpdate.Enabled = false;
-				this.btnClose.Text = "关 闭(&C)";
-				this.btnClose.Focus();
+				this.Invoke(new MethodInvoker(delegate
+				{
+					DisplayProcessInfo("重新启动程序...");
+					this.btnScan.Enabled = false;
+					this.btnUpdate.Enabled = false;
+					this.btnClose.Text = "关 闭(&C)";
+					this.btnClose.Focus();
+				}));
 			}
 		}
 		#endregion

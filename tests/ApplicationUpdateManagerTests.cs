@@ -51,6 +51,8 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 		public void Dispose()
 		{
 			ApplicationUpdaterManager.GetUpdater().DownloadCompleted -= new DownloadCompletedEventHandler(RemoveDownload);
+			ApplicationUpdaterManager.GetUpdater().ActivationInitializing -= new ActivationInitializingEventHandler(CheckCrossThreadCalls);
+			Control.CheckForIllegalCrossThreadCalls = false;
 			//像用户那样先关闭对话框，再关闭主窗体，结束还在运行的宿主程序
 			if (mHostThread != null && mHostThread.IsAlive)
 			{
@@ -67,6 +69,12 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 			string path = Path.Combine(Path.Combine(mApplicationFolder, "Updates"), mDownloadToRemove);
 			if (Directory.Exists(path)) Directory.Delete(path, true);
 			else File.Delete(path);
+		}
+
+		//应用开始后，像 Windows 在调试器下那样，不许在别的线程上使用窗体和控件
+		private void CheckCrossThreadCalls(object sender, ManifestEventArgs e)
+		{
+			Control.CheckForIllegalCrossThreadCalls = true;
 		}
 
 		private static void Serve()
@@ -267,8 +275,7 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 			Click("btnUpdate");
 			Answer("OK");
 			Assert.StartsWith("自动更新|更新完成", Answer("OK"));
-			Assert.StartsWith("测试|自动更新被挂起", Answer("OK"));
-			//对话框、主窗体和宿主程序都关闭了，两个更新都已应用
+			//不再询问：对话框、主窗体和宿主程序都关闭了，两个更新都已应用
 			Assert.True(mHostThread.Join(10000));
 			Assert.Equal("readme 1.1", File.ReadAllText(Path.Combine(mApplicationFolder, "readme.txt")));
 			Assert.Equal("changes 1.2", File.ReadAllText(Path.Combine(mApplicationFolder, "changes.txt")));
@@ -340,6 +347,7 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 		{
 			PublishOneUpdate();
 			mDownloadToRemove = "1.1";
+			ApplicationUpdaterManager.GetUpdater().ActivationInitializing += new ActivationInitializingEventHandler(CheckCrossThreadCalls);
 			StartUpdate();
 			//单击取消：程序不关闭，等待手动重启
 			Assert.StartsWith("测试|自动更新被挂起", Answer("Cancel"));
