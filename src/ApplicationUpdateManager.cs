@@ -571,10 +571,10 @@ namespace Raltetec.Tools.AutoUpdate
 			}
 		}
 
-		//使用回调函数的方式启动应用更新过程
-		public delegate void ActivateCallHandler();
 		//在界面线程上显示提示框
 		private delegate DialogResult ShowMessageHandler(IWin32Window owner, string text, string caption, MessageBoxButtons buttons, MessageBoxIcon icon);
+		//使用回调函数的方式启动应用更新过程
+		public delegate void ActivateCallHandler();
 		private void ActivateCall()
 		{
 			try
