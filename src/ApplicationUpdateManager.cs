@@ -385,6 +385,12 @@ namespace Raltetec.Tools.AutoUpdate
 
 		private void updater_DownloadStarted(object sender, Microsoft.ApplicationBlocks.Updater.DownloadStartedEventArgs e)
 		{
+			//下载事件来自更新程序的线程，界面要在对话框的界面线程上更新
+			if (this.InvokeRequired)
+			{
+				this.Invoke(new DownloadStartedEventHandler(this.updater_DownloadStarted), new object[] {sender, e});
+				return;
+			}
 			this.prg.Value = 0;
 		}
 
@@ -393,6 +399,11 @@ namespace Raltetec.Tools.AutoUpdate
 		{
 			try
 			{
+				if (this.InvokeRequired)
+				{
+					this.Invoke(new DownloadProgressEventHandler(this.updater_DownloadProgress), new object[] {sender, e});
+					return;
+				}
 				DisplayProcessInfo("正在下载文件...");
 				mDownloadedFileCount++;
 				//计算进度条位置
@@ -424,6 +435,11 @@ namespace Raltetec.Tools.AutoUpdate
 		{
 			try
 			{
+				if (this.InvokeRequired)
+				{
+					this.Invoke(new DownloadCompletedEventHandler(this.updater_DownloadCompleted), new object[] {sender, e});
+					return;
+				}
 				mManifestsToBeActivated.Add(e.Manifest);
 				// Activation starts only once the number of downloaded manifests equals the count
 				// taken at the last scan. For example, with 2 manifests it starts on the second
@@ -448,6 +464,11 @@ namespace Raltetec.Tools.AutoUpdate
 		{
 			try
 			{
+				if (this.InvokeRequired)
+				{
+					this.Invoke(new DownloadErrorEventHandler(this.updater_DownloadError), new object[] {sender, e});
+					return;
+				}
 				if(mHavePromptDownloadError == false)
 				{
 					if(e.Exception.Message.IndexOf("(404) 未找到") != -1)

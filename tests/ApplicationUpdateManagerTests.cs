@@ -51,7 +51,6 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 		public void Dispose()
 		{
 			ApplicationUpdaterManager.GetUpdater().DownloadCompleted -= new DownloadCompletedEventHandler(RemoveDownload);
-			ApplicationUpdaterManager.GetUpdater().ActivationInitializing -= new ActivationInitializingEventHandler(CheckCrossThreadCalls);
 			Control.CheckForIllegalCrossThreadCalls = false;
 			//像用户那样先关闭对话框，再关闭主窗体，结束还在运行的宿主程序
 			if (mHostThread != null && mHostThread.IsAlive)
@@ -69,12 +68,6 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 			string path = Path.Combine(Path.Combine(mApplicationFolder, "Updates"), mDownloadToRemove);
 			if (Directory.Exists(path)) Directory.Delete(path, true);
 			else File.Delete(path);
-		}
-
-		//应用开始后，像 Windows 在调试器下那样，不许在别的线程上使用窗体和控件
-		private void CheckCrossThreadCalls(object sender, ManifestEventArgs e)
-		{
-			Control.CheckForIllegalCrossThreadCalls = true;
 		}
 
 		private static void Serve()
@@ -312,6 +305,8 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 		{
 			PublishTwoUpdates();
 			mServerFiles.Remove("/1.2/changes.txt");
+			//像 Windows 在调试器下那样，不许在别的线程上使用窗体和控件
+			Control.CheckForIllegalCrossThreadCalls = true;
 			StartUpdate();
 			string message = Answer("OK");
 			Assert.StartsWith("测试|文件下载过程中出现错误！", message);
@@ -347,7 +342,8 @@ namespace Raltetec.Tools.AutoUpdate.Tests
 		{
 			PublishOneUpdate();
 			mDownloadToRemove = "1.1";
-			ApplicationUpdaterManager.GetUpdater().ActivationInitializing += new ActivationInitializingEventHandler(CheckCrossThreadCalls);
+			//像 Windows 在调试器下那样，不许在别的线程上使用窗体和控件
+			Control.CheckForIllegalCrossThreadCalls = true;
 			StartUpdate();
 			//单击取消：程序不关闭，等待手动重启
 			Assert.StartsWith("测试|自动更新被挂起", Answer("Cancel"));
