@@ -409,16 +409,16 @@ namespace Raltetec.Tools.AutoUpdate
 				//计算进度条位置
 				if (this.mDownloadedFileCount < this.mUpdateFilesCount)
 				{
-					decimal Size = 0;
-					decimal Remain = 0;
-					decimal Total = 0;
+					decimal downloadedRatio = 0;
+					decimal downloaded = 0;
+					decimal total = 0;
 					if (mUpdateFilesCount != 0)
 					{
-						Remain = this.mDownloadedFileCount ;
-						Total = this.mUpdateFilesCount ;
-						Size = (Remain / Total);
+						downloaded = this.mDownloadedFileCount;
+						total = this.mUpdateFilesCount;
+						downloadedRatio = (downloaded / total);
 					}
-					this.prg.Value = Convert.ToInt32(100 * (Size < 0 ? 0 : Size));
+					this.prg.Value = Convert.ToInt32(100 * (downloadedRatio < 0 ? 0 : downloadedRatio));
 				}
 				else
 				{
