@@ -601,8 +601,7 @@ namespace Raltetec.Tools.AutoUpdate
 			try
 			{
 				//调用应用更新事件
-				Microsoft.ApplicationBlocks.Updater.ApplicationUpdaterManager updater = Microsoft.ApplicationBlocks.Updater.ApplicationUpdaterManager.GetUpdater();
-				updater.Activate((Microsoft.ApplicationBlocks.Updater.Manifest[]) mManifestsToBeActivated.ToArray(typeof(Microsoft.ApplicationBlocks.Updater.Manifest)));
+				mUpdater.Activate((Microsoft.ApplicationBlocks.Updater.Manifest[]) mManifestsToBeActivated.ToArray(typeof(Microsoft.ApplicationBlocks.Updater.Manifest)));
 				//清除挂起数
 				mManifestsToBeActivated.Clear();
 			}
