@@ -19,7 +19,7 @@ namespace Raltetec.Tools.AutoUpdate
 		//用来保存所有的要升级的清单
 		ArrayList mManifestsToBeActivated = new ArrayList();
 		//用来保存应披露更新的总个数
-		private int mApplicableManifests = 0;
+		private int mApplicableManifestCount = 0;
 		//保存消息框的title
 		private string mMsgTitle;
 		//用来保存要更新的文件总数
@@ -304,7 +304,7 @@ namespace Raltetec.Tools.AutoUpdate
 				//开始检测清单信息
 				mManifests = mUpdater.CheckForUpdates();
 				// This snapshot of the manifest count is what DownloadCompleted compares against.
-				mApplicableManifests = mManifests.Length;
+				mApplicableManifestCount = mManifests.Length;
 				//等待1秒钟，使界面看起来更坚持了
 				Thread.Sleep(1000);
 				DisplayProcessInfo("");
@@ -444,7 +444,7 @@ namespace Raltetec.Tools.AutoUpdate
 				// Activation starts only once the number of downloaded manifests equals the count
 				// taken at the last scan. For example, with 2 manifests it starts on the second
 				// DownloadCompleted.
-				if (mManifestsToBeActivated.Count == mApplicableManifests)
+				if (mManifestsToBeActivated.Count == mApplicableManifestCount)
 				{
 					DisplayProcessInfo("下载完成");
 					this.prg.Value = 100;
