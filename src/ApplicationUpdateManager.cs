@@ -18,7 +18,7 @@ namespace Raltetec.Tools.AutoUpdate
 		private Microsoft.ApplicationBlocks.Updater.Manifest [] mManifests;
 		//用来保存所有的要升级的清单
 		ArrayList mManifestsToBeActivated = new ArrayList();
-		//用来保存应披露更新的总个数
+		//用来保存可以应用的清单的总个数
 		private int mApplicableManifestCount = 0;
 		//保存消息框的title
 		private string mMsgTitle;
@@ -305,7 +305,7 @@ namespace Raltetec.Tools.AutoUpdate
 				mManifests = mUpdater.CheckForUpdates();
 				// This snapshot of the manifest count is what DownloadCompleted compares against.
 				mApplicableManifestCount = mManifests.Length;
-				//等待1秒钟，使界面看起来更坚持了
+				//等待1秒钟，让“正在检测...”的提示能被看到
 				Thread.Sleep(1000);
 				DisplayProcessInfo("");
 				//清空文件数
@@ -315,7 +315,7 @@ namespace Raltetec.Tools.AutoUpdate
 				//如果更新服务器上有新文件
 				if (mManifests.Length > 0)
 				{
-					//挊算出当前可以更新的清单中包含的文件数
+					//计算出当前可以更新的清单中包含的文件数
 					for (int i=0;i<mManifests.Length;i++)
 					{
 						// The file total across all manifests is the denominator for the progress
