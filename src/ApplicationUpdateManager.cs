@@ -49,7 +49,7 @@ namespace Raltetec.Tools.AutoUpdate
 		private System.ComponentModel.Container components = null;
 		#endregion
 
-		#region Code
+		#region Windows Form Designer generated code
 		
 		private void InitializeComponent()
 		{
@@ -243,7 +243,7 @@ namespace Raltetec.Tools.AutoUpdate
 		}
 
 
-		#region Class event for the custom tasks this app delivers
+		#region Event handlers and their helpers
 
 		private void btnClose_Click(object sender, System.EventArgs e)
 		{
